@@ -1,0 +1,8 @@
+using System;
+
+namespace LMUCoach.Telemetry;
+
+public interface ILmuTelemetryReader : IDisposable
+{
+    TelemetrySnapshot Read();
+}
