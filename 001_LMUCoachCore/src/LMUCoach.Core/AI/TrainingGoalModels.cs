@@ -1,5 +1,3 @@
-using LMUCoach.Core.Config;
-
 namespace LMUCoach.Core.Training;
 
 public sealed record TrainingGoalOverlayState(

@@ -323,7 +323,7 @@ public sealed class TrainingTickProcessor
 
     private static LapStintTickInput ToTickInput(in TrainingTickFrame frame) => new(
         InPits: frame.InPits,
-        IsRealtime: frame.PlayerInRealtime,
+        PlayerInRealtime: frame.PlayerInRealtime,
         LastLapTimeSeconds: frame.LastLapTimeSeconds,
         CurrentLapTimeSeconds: frame.CurrentLapTimeSeconds,
         LapNumber: frame.LapNumber,
@@ -334,22 +334,22 @@ public sealed class TrainingTickProcessor
         AbsLevel: frame.AbsLevel,
         TcLevel: frame.TcLevel,
         TcCut: frame.TcCut,
-        Sector1Time: ToTimeSpan(frame.LastSector1Seconds),
-        Sector2Time: ToTimeSpan(frame.LastSector2Seconds),
-        Sector3Time: ToTimeSpan(frame.LastSector3Seconds),
+        LastSector1: ToTimeSpan(frame.LastSector1Seconds),
+        LastSector2: ToTimeSpan(frame.LastSector2Seconds),
+        LastSector3: ToTimeSpan(frame.LastSector3Seconds),
         TcSlip: frame.TcSlip,
         FuelCapacity: frame.FuelCapacity,
         RearBrakeBias: frame.RearBrakeBias,
-        SectorIndex: frame.Sector);
+        Sector: frame.Sector);
 
     private static LapTelemetrySample ToSample(in TrainingTickFrame frame) => new(
-        Time: (float)frame.CurrentLapTimeSeconds,
-        DistM: (float)frame.LapDistanceM,
+        LapTimeS: (float)frame.CurrentLapTimeSeconds,
+        LapDistanceM: (float)frame.LapDistanceM,
         Throttle: (float)frame.Throttle,
         Brake: (float)frame.Brake,
         Steering: (float)frame.Steering,
-        Speed: (float)frame.SpeedKph,
-        Delta: (float)frame.DeltaBest,
+        SpeedKph: (float)frame.SpeedKph,
+        DeltaBest: (float)frame.DeltaBest,
         PosX: (float)frame.PosX,
         PosY: (float)frame.PosY,
         PosZ: (float)frame.PosZ,
