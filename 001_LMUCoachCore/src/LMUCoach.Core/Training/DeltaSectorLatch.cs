@@ -52,6 +52,34 @@ public sealed class DeltaSectorLatch
     }
 
     /// <summary>
+    /// Per-tick entry. Latches S1/S2 at the sector changes; when a lap completes (new
+    /// <paramref name="lapStartEt"/>) latches S3 from the finished lap time, fills what is still
+    /// missing from the game's published sectors and holds the completed lap's values.
+    /// </summary>
+    /// <param name="sector">0/1/2 from HUD (matches scoring index).</param>
+    public void Observe(int sector, double lapStartEt, double currentLapTimeSeconds, double? finishedLapSeconds,
+        double? fallbackS1, double? fallbackS2, double? fallbackS3,
+        double? refS1, double? refS2, double? refS3, DateTimeOffset now)
+    {
+        ExpireHoldIfNeeded(now);
+
+        if (!double.IsNaN(_lapStartEt) && lapStartEt != _lapStartEt)
+        {
+            LatchS3FromFinished(finishedLapSeconds, refS3);
+            ApplyFallbacksIfNeeded(fallbackS1, fallbackS2, fallbackS3, refS1, refS2, refS3);
+            BeginHold(now);
+        }
+
+        if (!_holdingCompletedLap && sector != _prevSector)
+        {
+            TryLatchFromSectorLevel(sector, currentLapTimeSeconds, refS1, refS2);
+        }
+
+        _prevSector = sector;
+        _lapStartEt = lapStartEt;
+    }
+
+    /// <summary>
     /// Flip-time hold — freeze sectors for a short window only.
     /// </summary>
     private void BeginHold(DateTimeOffset now)
