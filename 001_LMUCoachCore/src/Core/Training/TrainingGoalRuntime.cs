@@ -273,7 +273,7 @@ public sealed class TrainingGoalRuntime
         double? newLive = null;
         var newFocusId = _focusId;
 
-        foreach (var obj in LiveObjectivesOrdered())
+        foreach (var obj in _byId.Values.OrderBy(o => o.Def.CornerStartDistM ?? double.MaxValue).ThenBy(o => o.Def.SortOrder))
         {
             if (obj.ResolvedThisLap)
                 continue;
