@@ -87,6 +87,7 @@ public sealed class TrainingRecordingTests : IDisposable
         var info = new TrainingStartInfo { RawTrackName = "Monza", RawCarName = "BMW M4 GT3" };
 
         Assert.Throws<InvalidOperationException>(() => _processor.Start(info));
+        Assert.Throws<InvalidOperationException>(() => _processor.DiscardTracking());
 
         var finished = _processor.FinishAndRearm();
         Assert.Equal(first.Id, finished!.Id);
