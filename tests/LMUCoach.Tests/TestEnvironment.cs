@@ -8,5 +8,9 @@ internal static class TestEnvironment
     public static string LocalAppData { get; } = Directory.CreateTempSubdirectory("lmucoach-appdata-").FullName;
 
     [ModuleInitializer]
-    internal static void RedirectLocalAppData() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
+    internal static void RedirectLocalAppData()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(LocalAppData, recursive: true);
+    }
 }
