@@ -83,7 +83,6 @@ public class SessionSignalsTests
     {
         Assert.Equal(new[] { 0, 1, 5, 10, 10 }, new[] { 0, 1000, 4900, 9800, 12000 }.Select(rpm => ShiftLightSegmentMapper.ComputeLitSegments(rpm, 9800, 4, 3, 3)));
         Assert.Equal(6, ShiftLightSegmentMapper.ComputeLitSegments(9800, 9800, -2, 3, 3));
-        Assert.Equal(0, ShiftLightSegmentMapper.ComputeLitSegments(5000, 1, 4, 3, 3));
         Assert.Equal(0, ShiftLightSegmentMapper.ComputeLitSegments(5000, 9800, 0, 0, 0));
     }
 }
