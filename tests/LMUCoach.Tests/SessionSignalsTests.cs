@@ -6,7 +6,7 @@ namespace LMUCoach.Tests;
 public class SessionSignalsTests
 {
     private static LmuSessionBoundaryInput Frame(double et, string track = "Monza", string car = "BMW", bool running = true,
-        bool active = true, int vehicles = 12) => new(running, 1, vehicles, active, et, track, car, "M4", "Practice");
+        bool active = true, int vehicles = 12, string type = "Practice") => new(running, 1, vehicles, active, et, track, car, "M4", type);
 
     [Fact]
     public void Boundary_detector_opens_closes_and_ignores_frames()
@@ -29,6 +29,7 @@ public class SessionSignalsTests
             (opened.Kind, opened.Opened!.TrackRaw, opened.Opened.CarRaw, opened.Opened.VehicleModel, opened.Opened.SessionType, opened.Opened.FirstSeenAt));
         Assert.True(detector.IsSessionOpen);
         Assert.Equal("None:none:", Decide(Frame(42)));
+        Assert.Equal("None:none:", Decide(Frame(43, type: "")));
         Assert.Equal("Ignored:active_false_hold:", Decide(Frame(44, active: false)));
         Assert.Equal("ClosedAndOpened:combo_changed:ComboChanged", Decide(Frame(46, car: "Ferrari")));
         Assert.Equal("None:none:", Decide(Frame(60, car: "Ferrari")));

@@ -103,7 +103,7 @@ public sealed class LmuSessionBoundaryDetector
             return LmuSessionBoundaryResult.Ignored("active_false_hold");
 
         if (!string.IsNullOrEmpty(track) && !string.IsNullOrEmpty(car) &&
-            (Changed(_track, track) || Changed(_car, car) || Changed(_sessionType, type)))
+            (Changed(_track, track) || Changed(_car, car) || (type != "None" && Changed(_sessionType, type))))
         {
             LmuSessionClosedEvent closed = CloseState(LmuSessionCloseReason.ComboChanged);
             Open(track, car, model, type, et, now);
