@@ -12,7 +12,7 @@ public sealed class TrainingTickProcessor
 
     private TrainingSession? _active;
     private bool _tracking;
-    private bool _countsTowardPlanActive;   // ZABEZPIECZENIE #5: stempel `CountsTowardPlan` dla nowo zapisywanych lapów
+    private bool _countsTowardPlanActive;   // stempel `CountsTowardPlan` dla nowo zapisywanych lapów
     private readonly object _gate = new();
     private readonly LapTelemetryBuffer _lapBuffer = new();
     private readonly LapStintTracker _tracker = new();
@@ -24,7 +24,7 @@ public sealed class TrainingTickProcessor
         _files = files;
     }
 
-    /// ZABEZPIECZENIE #5: ustawia flagę "czas/sektory trafiają do Mojej Jazdy i
+    /// Ustawia flagę "czas/sektory trafiają do Mojej Jazdy i
     /// Trendu" dla NOWO rejestrowanych lapów (snapshot przy zapisie — już
     /// zapisane lapy nie są zmieniane).
     public void SetCountsTowardPlanActive(bool active) { lock (_gate) _countsTowardPlanActive = active; }
@@ -33,7 +33,7 @@ public sealed class TrainingTickProcessor
     public TrainingSession? ActiveSession { get { lock (_gate) return _active; } }
     public LapStintTracker Tracker { get { lock (_gate) return _tracker; } }
 
-    /// ZABEZPIECZENIE #3: tracking jest niezależny od przejazdu. Tracker lapów/sektorów
+    /// Tracking jest niezależny od przejazdu. Tracker lapów/sektorów
     /// działa gdy `IsTracking`; przejazd trwa gdy `IsRecording`. Rozdzielone stany:
     /// - `IsTracking == true` + `ActiveSession == null` → tracking żyje ale przejazdu nie ma
     ///   (np. po BeginTracking / FinishAndRearm, przed materializacją).
@@ -280,7 +280,7 @@ public sealed class TrainingTickProcessor
             Sector2 = completed.Sector2,
             Sector3 = completed.Sector3,
             IsValid = completed.IsValid,
-            CountsTowardPlan = _countsTowardPlanActive,   // ZABEZPIECZENIE #5: snapshot
+            CountsTowardPlan = _countsTowardPlanActive,   // snapshot
             Kind = TrainingLapKind.Flying,
             StintIndex = completed.StintIndex,
             // Asysty ze startu lapu (snapshot).
