@@ -25,10 +25,10 @@ public sealed record TrainingGoalOverlayState(
     {
         if (TargetDirection == TrainingGoalTargetDirection.InBand && TargetValue is { } lo && TargetHigh is { } hi)
             return $"{FormatNum(lo)}–{FormatNum(hi)} {Unit}".Trim();
-        if (TargetValue is not { } hot)
+        if (TargetValue is not { } target)
             return "—";
         var op = TargetDirection == TrainingGoalTargetDirection.LessOrEqual ? "≤" : "≥";
-        return $"{op} {FormatNum(hot)} {Unit}".Trim();
+        return $"{op} {FormatNum(target)} {Unit}".Trim();
     }
 
     public string FormatLive()

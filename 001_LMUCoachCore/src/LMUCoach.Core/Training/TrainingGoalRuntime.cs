@@ -323,8 +323,8 @@ public sealed class TrainingGoalRuntime
 
         if (IsContextMismatch())
         {
-            var focusM = FocusRuntime()?.Def ?? SyntheticFromPlan(_plan);
-            return ToState(focusM, FocusRuntime(), TrainingGoalOverlayStatus.ContextMismatch, _lastValue,
+            var focusDef = FocusRuntime()?.Def ?? SyntheticFromPlan(_plan);
+            return ToState(focusDef, FocusRuntime(), TrainingGoalOverlayStatus.ContextMismatch, _lastValue,
                 "Plan: " + _plan.TrackKey + "/" + _plan.CarKey);
         }
 
@@ -628,7 +628,7 @@ public sealed class TrainingGoalRuntime
         double? live,
         string? footer = null)
     {
-        var planM = _plan!;
+        var plan = _plan!;
         TrainingGoalPaceProgress? pace = null;
         TrainingGoalConsistencyProgress? consistency = null;
 
@@ -667,12 +667,12 @@ public sealed class TrainingGoalRuntime
             : focus.SuccessThreshold
               ?? (direction == TrainingGoalTargetDirection.LessOrEqual
                   ? (focus.Target is { } t1 ? t1 + (focus.Tolerance ?? 0) : null)
-                  : (focus.Target is { } t2 ? t2 - (focus.Tolerance ?? 0) : (double?)null));
+                  : (focus.Target is { } t2 ? t2 - (focus.Tolerance ?? 0) : null));
 
         var taskRows = BuildTaskRows(focus.ObjectiveId);
         var done = taskRows.Count(r => r.IsDone);
-        var completed = Math.Max(planM.PlanCompleted, done);
-        var total = planM.PlanTotal > 0 ? planM.PlanTotal : Math.Max(1, taskRows.Count);
+        var completed = Math.Max(plan.PlanCompleted, done);
+        var total = plan.PlanTotal > 0 ? plan.PlanTotal : Math.Max(1, taskRows.Count);
 
         return new TrainingGoalOverlayState(
             focus.Intent,
@@ -688,10 +688,10 @@ public sealed class TrainingGoalRuntime
             pace,
             consistency,
             status == TrainingGoalOverlayStatus.ContextMismatch
-                ? new TrainingGoalContextMismatch(_sessionCarKey ?? "?", _sessionTrackKey ?? "?", planM.CarKey, planM.TrackKey)
+                ? new TrainingGoalContextMismatch(_sessionCarKey ?? "?", _sessionTrackKey ?? "?", plan.CarKey, plan.TrackKey)
                 : null,
             footer,
-            string.IsNullOrWhiteSpace(planM.PlanTrackCar) ? null : planM.PlanTrackCar,
+            string.IsNullOrWhiteSpace(plan.PlanTrackCar) ? null : plan.PlanTrackCar,
             completed,
             total,
             taskRows);
