@@ -109,7 +109,7 @@ public static class TrainingGoalOverlaySamples
         TrainingGoalContextMismatch? mismatch = null)
     {
         const int windowSize = 5;
-        var h = history.Count(h => h);
+        var hits = history.Count(h => h);
         TrainingGoalTaskRow[] tasks =
         [
             new(1L, 0, "REGULARNOŚĆ", "T5", "88.5–99.5 km/h", IsFocus: true, IsDone: completed > 0),
@@ -129,7 +129,7 @@ public static class TrainingGoalOverlaySamples
             TargetDirection: TrainingGoalTargetDirection.InBand,
             LiveValue: live,
             PaceProgress: null,
-            ConsistencyProgress: new TrainingGoalConsistencyProgress(h, windowSize, history),
+            ConsistencyProgress: new TrainingGoalConsistencyProgress(hits, windowSize, history),
             ContextMismatch: mismatch,
             FooterHint: footer,
             PlanTrackCar: "Monza · BMW",
