@@ -43,12 +43,12 @@ public static class TrainingGoalMetricExtractor
         if (samples == null || samples.Count == 0 || startM is null || endM is null) return null;
         if (endM.Value <= startM.Value) return null;
         double? min = null;
-        foreach (var dp in samples)
+        foreach (var sample in samples)
         {
-            float lapDist = dp.LapDistanceM;
+            float lapDist = sample.LapDistanceM;
             if (lapDist < startM.Value || lapDist > endM.Value) continue;
-            if (dp.SpeedKph <= 0f) continue;
-            if (min == null || dp.SpeedKph < min.Value) min = dp.SpeedKph;
+            if (sample.SpeedKph <= 0f) continue;
+            if (min == null || sample.SpeedKph < min.Value) min = sample.SpeedKph;
         }
         return min;
     }

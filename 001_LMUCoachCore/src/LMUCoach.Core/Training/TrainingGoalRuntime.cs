@@ -649,11 +649,11 @@ public sealed class TrainingGoalRuntime
         else
         {
             var windowSize = Math.Max(1, focus.WindowSize);
-            var boolArray = flags.ToArray();
+            var history = flags.ToArray();
             consistency = new TrainingGoalConsistencyProgress(
-                boolArray.Count(h => h),
+                history.Count(h => h),
                 windowSize,
-                boolArray);
+                history);
         }
 
         var direction = focus.SuccessComparator.Contains("in_band", StringComparison.OrdinalIgnoreCase)
