@@ -77,6 +77,12 @@ public class SessionSignalsTests
         var flying = stint.Inputs().Select(i => tracker.Process(i).Completed).Single(l => l?.Kind == TrainingLapKind.Flying)!;
 
         Assert.Equal((27.0, 31.5, 31.5), (flying.Sector1!.Value.TotalSeconds, flying.Sector2!.Value.TotalSeconds, flying.Sector3!.Value.TotalSeconds));
+
+        // Started 40 s into a lap, inside S2: that lap's S1 gate time was not seen, so it gets no made-up split.
+        var joined = new LapStintTracker();
+        var first = new SimulatedStint().Lap(100, publishSectors: false).Lap(90, publishSectors: false).Inputs().Skip(80)
+            .Select(i => joined.Process(i).Completed).First(l => l is not null)!;
+        Assert.Equal((100.0, null, null), (first.LapTime.TotalSeconds, first.Sector1, first.Sector2));
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public sealed class CoachSectorSplit
             return;
         }
 
-        if ((_prevSector == 1 && sector == 2 || sector == 2 && _s1 == null)
+        if ((_prevSector == 1 && sector == 2 || _prevSector != 2 && sector == 2 && _s1 == null)
             && _s1 == null)
         {
             _s1 = currentLapTimeSeconds;
@@ -87,7 +87,7 @@ public sealed class CoachSectorSplit
     {
         if (sector == 2 && _s1 == null)
         {
-            _s1 = currentLapTimeSeconds;
+            // S1 ended before the first observation; its time is unknown, so this lap gets no split.
             return;
         }
 
