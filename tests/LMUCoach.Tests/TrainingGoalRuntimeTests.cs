@@ -87,9 +87,21 @@ public class TrainingGoalRuntimeTests
         sector.OnFlyingLapCompleted(Lap(valid: false), null);
         Assert.Equal(TrainingGoalOverlayStatus.InvalidLap, sector.BuildState().Status);
 
-        var corner = Runtime(Plan(TrainingGoalPlanIntent.Pace, "gte_target_minus_tol", "consecutive", 3, 3, target: 130));
+        var cornerPlan = Plan(TrainingGoalPlanIntent.Pace, "gte_target_minus_tol", "consecutive", 3, 3, target: 130);
+        var corner = Runtime(cornerPlan);
         corner.OnFlyingLapCompleted(Lap(), [Sample(900, 100), Sample(1050, 135), Sample(1100, 131), Sample(1250, 90)]);
         Assert.Equal((TrainingGoalOverlayStatus.Hit, 131.0), (corner.BuildState().Status, corner.BuildState().LiveValue));
+
+        // Both objectives resolve from the lap; the overlay shows the last one (S2) with its own status and value.
+        static TrainingGoalFrozenObjective Objective(long id, string metric, string scope, double? start, double? end,
+            string comparator, double target, double tolerance, string unit)
+            => new(id, 0, TrainingGoalPlanIntent.Pace, metric, scope, "", start, end, comparator, "consecutive", 3, 3, 1,
+                target, null, null, tolerance, null, unit, "TEMPO", scope, "", "");
+        var both = Runtime(cornerPlan with { Objectives = [Objective(1, "v_min_kph", "T7", 1000, 1200, "gte_target_minus_tol", 130, 0, "km/h"),
+            Objective(2, "sector_time_s", "S2", null, null, "lte_target_plus_tol", 40, 0.2, "s")] });
+        both.OnFlyingLapCompleted(Lap(sector2: 40.1), [Sample(1100, 131)]);
+        var shown = both.BuildState();
+        Assert.Equal((TrainingGoalOverlayStatus.Hit, "S2", "40.1 s"), (shown.Status, shown.ScopeLabel, shown.FormatLive()));
     }
 
     private static LapTelemetrySample Sample(float dist, float speed) => new(0, dist, 0, 0, 0, speed, 0, 0, 0, 0);

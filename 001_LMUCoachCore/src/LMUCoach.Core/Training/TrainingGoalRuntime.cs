@@ -304,7 +304,11 @@ public sealed class TrainingGoalRuntime
         }
 
         ResetLiveLap();
-        EnsureFocusAt(0);
+        // A shown result stays on its own objective; the next lap's first tick moves the focus on.
+        if (_status is not (TrainingGoalOverlayStatus.Hit
+            or TrainingGoalOverlayStatus.Miss
+            or TrainingGoalOverlayStatus.ProvisionallyAchieved))
+            EnsureFocusAt(0);
     }
 
     public TrainingGoalOverlayState BuildState()
